@@ -166,6 +166,65 @@ namespace Mibemex.Patcher {
             return true;
         }
 
+        /// <summary>
+        /// Makes the plainest valid patch that ApplyPatch reads: one control triple, a byte-wise
+        /// new-minus-old diff over the length both files share, and the rest of the new file as
+        /// extra data.
+        /// </summary>
+        public static byte[] CreatePatch(string oldfile, string newfile) {
+            byte[] oldData = File.ReadAllBytes(oldfile);
+            byte[] newData = File.ReadAllBytes(newfile);
+            int shared = Math.Min(oldData.Length, newData.Length);
+
+            byte[] ctrl = new byte[24];
+            WriteInt64(shared, ctrl, 0);
+            WriteInt64(newData.Length - shared, ctrl, 8);
+            WriteInt64(0, ctrl, 16);
+
+            byte[] diff = new byte[shared];
+            for (int i = 0; i < shared; ++i) {
+                diff[i] = (byte)(newData[i] - oldData[i]);
+            }
+            byte[] extra = new byte[newData.Length - shared];
+            Array.Copy(newData, shared, extra, 0, extra.Length);
+
+            byte[] ctrlBZ2 = Compress(ctrl);
+            byte[] diffBZ2 = Compress(diff);
+            byte[] extraBZ2 = Compress(extra);
+
+            byte[] header = new byte[32];
+            for (int i = 0; i < HEADER_MAGIC.Length; ++i) {
+                header[i] = (byte)HEADER_MAGIC[i];
+            }
+            WriteInt64(ctrlBZ2.Length, header, 8);
+            WriteInt64(diffBZ2.Length, header, 16);
+            WriteInt64(newData.Length, header, 24);
+
+            using (MemoryStream patch = new MemoryStream()) {
+                patch.Write(header, 0, header.Length);
+                patch.Write(ctrlBZ2, 0, ctrlBZ2.Length);
+                patch.Write(diffBZ2, 0, diffBZ2.Length);
+                patch.Write(extraBZ2, 0, extraBZ2.Length);
+                return patch.ToArray();
+            }
+        }
+
+        private static byte[] Compress(byte[] data) {
+            using (MemoryStream compressed = new MemoryStream()) {
+                using (BZip2OutputStream bz2 = new BZip2OutputStream(compressed, true)) {
+                    bz2.Write(data, 0, data.Length);
+                }
+                return compressed.ToArray();
+            }
+        }
+
+        // Lengths are never negative, so the sign bit that ReadInt64 reads stays clear.
+        private static void WriteInt64(long y, byte[] buf, Int32 offset) {
+            for (int i = 0; i < 8; ++i) {
+                buf[offset + i] = (byte)(y >> (8 * i));
+            }
+        }
+
         private static Int64 ReadInt64(byte[] buf, Int32 offset) {
             long y = (buf[offset + 7] & 0x7F);
             for (int i = 6; i >= 0; --i) {

@@ -89,6 +89,10 @@ namespace Mibemex.Patcher
                 {
                     PATCH_BASE = arg.Substring(10);
                 }
+                if(arg.StartsWith("--url="))
+                {
+                    PATCHER_INTERFACE_URL = arg.Substring(6);
+                }
                 if(arg.StartsWith("--gen-patch="))
                 {
                     string p = arg.Split(new char[] { '=' })[1];

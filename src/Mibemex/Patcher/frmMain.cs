@@ -95,6 +95,7 @@ namespace Mibemex.Patcher
                     if(Program.Settings.UsingDefaultSettings)
                     {
                         wizard.SelectedIndex+=page;
+                        ProcessMenu();
                         changePageTo(1);
                         return;
                     }
@@ -121,6 +122,7 @@ namespace Mibemex.Patcher
                 SetPromptUpdateVerification(true);
                 return false;
             }
+            Program.latestVersion = Program.forcedVersion != -1 ? Program.forcedVersion : newVer;
 
             if (chkRememberMe.Checked)
             {

@@ -245,9 +245,9 @@ namespace Mibemex.Patcher
             else { 
                 pgProgress.Style = ProgressBarStyle.Continuous;
                 // Maximum is set before Value because ProgressBar rejects a Value outside
-                // Minimum..Maximum.
+                // Minimum..Maximum; a count past the total shows as a full bar.
                 pgProgress.Maximum = (int) totalBytes;
-                pgProgress.Value = (int) bytesDownloaded;
+                pgProgress.Value = (int) Math.Min(bytesDownloaded, totalBytes);
             }
             UpdateStatusText();
         }

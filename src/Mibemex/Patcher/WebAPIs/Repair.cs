@@ -208,7 +208,7 @@ namespace Mibemex.Patcher.WebAPIs
             {
                 outFileInfo = new FileInfo(file);
                 // Adds the compressed download size, while totalDLSize was built from
-                // server-reported sizes, so the bar can end short of or past 100%.
+                // server-reported sizes, so the bar can end short of 100% or fill early.
                 totalDLedSoFar += outFileInfo.Length;
                 PatchUtils.UnZip(file, ".");
             }
@@ -247,7 +247,7 @@ namespace Mibemex.Patcher.WebAPIs
                             else
                             {
                                 string fileDir = Path.GetDirectoryName(line);
-                                if (!Directory.Exists(fileDir))
+                                if (fileDir != "" && !Directory.Exists(fileDir))
                                 {
                                     Directory.CreateDirectory(fileDir);
                                 }

@@ -1,0 +1,13 @@
+namespace Mibemex.Patcher
+{
+    public enum PatchStatus
+    {
+        ReadingSettingsFile,
+        GetLatestVersionInfo,
+        WaitingForServer,
+        Downloading,
+        Unzipping,
+        StartingGame,
+        Failed
+    }
+}
