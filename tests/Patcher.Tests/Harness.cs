@@ -141,13 +141,13 @@ namespace Patcher.Tests
     {
         public const int LOGIN_X = 377, LOGIN_Y = 276, PREVIOUS_X = 296, CANCEL_X = 50;
         public const int EMAIL_X = 250, EMAIL_Y = 107, PASSWORD_Y = 133, REMEMBER_X = 177, REMEMBER_Y = 155;
-        public const int MENU_X = 15, UPDATE_Y = 88, REPAIR_Y = 154;
+        public const int MENU_X = 15, UPDATE_Y = 88, REPAIR_Y = 154, PROGRESS_CANCEL_X = 214, PROGRESS_CANCEL_Y = 151;
 
         private static readonly string Exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Patcher.exe");
         private readonly Process process;
         private readonly StringBuilder output = new StringBuilder();
         private readonly string folder;
-        private bool shown;
+        private string shown;
 
         public PatcherProcess(string folder, string url, params string[] args)
         {
@@ -224,9 +224,9 @@ namespace Patcher.Tests
         public void Click(int x, int y, string window = "Patcher")
         {
             string id = Xdo("search --sync --onlyvisible --name \"^" + window + "$\"").Split('\n')[0];
-            if (!shown)
+            if (id != shown)
                 Thread.Sleep(1500);
-            shown = true;
+            shown = id;
             Xdo("mousemove --window " + id + " " + x + " " + y + " click 1");
             Thread.Sleep(300);
         }

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Windows.Forms;
 using Ionic.Zip;
 using Ionic.Zip.Forms;
@@ -185,6 +187,66 @@ namespace Patcher.Tests
                 patcher.Click(P.CANCEL_X, P.LOGIN_Y);
                 patcher.Answer();
                 Assert.Equal(0, patcher.WaitForExit());
+            }
+        }
+
+        [Fact]
+        public void ProgressWindowCancelAsksBeforeQuitting()
+        {
+            using (var world = new World(false))
+            using (var patcher = new P(world.Install(3), world.Url))
+            {
+                patcher.Click(P.LOGIN_X, P.LOGIN_Y);
+                patcher.WaitForLog("Switching to page 1 from 0");
+                // A listener that takes the repair manifest and never answers keeps the window waiting.
+                world.Server.Stop();
+                var silent = new TcpListener(IPAddress.Loopback, world.Port);
+                silent.Start();
+                try
+                {
+                    patcher.Click(P.MENU_X, P.REPAIR_Y);
+                    patcher.Click(P.LOGIN_X, P.LOGIN_Y);
+                    patcher.WaitForLog("Waiting for server to verify.");
+                    patcher.Click(P.PROGRESS_CANCEL_X, P.PROGRESS_CANCEL_Y, "Update Progress");
+                    patcher.Answer("Tab Return");
+                    Assert.False(patcher.HasExited);
+                    patcher.Click(P.PROGRESS_CANCEL_X, P.PROGRESS_CANCEL_Y, "Update Progress");
+                    patcher.Answer();
+                    Assert.Equal(0, patcher.WaitForExit());
+                }
+                finally
+                {
+                    silent.Stop();
+                }
+            }
+        }
+
+        [Fact]
+        public void ServerErrorsShowTheirMessageAndEndThePatcher()
+        {
+            using (var world = new World())
+            {
+                File.Delete(Path.Combine(world.Patches, "3", "2-3.zip"));
+                using (var patcher = P.Choose(world.Install(2), world, P.UPDATE_Y))
+                {
+                    patcher.WaitForLog("SetError: Server could not find patch file");
+                    patcher.Answer();
+                    Assert.Equal(0, patcher.WaitForExit());
+                }
+
+                using (var patcher = new P(world.Install(1), world.Url))
+                {
+                    patcher.Click(P.LOGIN_X, P.LOGIN_Y);
+                    patcher.WaitForLog("Switching to page 1 from 0");
+                    // A restarted server has forgotten the token.
+                    world.Server.Stop();
+                    world.StartServer();
+                    patcher.Click(P.MENU_X, P.UPDATE_Y);
+                    patcher.Click(P.LOGIN_X, P.LOGIN_Y);
+                    patcher.WaitForLog("SetError: Failed to stay logged in.");
+                    patcher.Answer();
+                    Assert.Equal(0, patcher.WaitForExit());
+                }
             }
         }
 
