@@ -23,8 +23,13 @@ namespace Mibemex.Patcher
 
         protected override void OnKeyDown(KeyEventArgs ke)
         {
-            // Ctrl+Tab and the arrow keys would change the page without Next or Previous.
-            ke.Handled = true;
+            // Ctrl+Tab, Ctrl+PageUp/PageDown and, on the tabs themselves, the arrow keys would
+            // change the page without Next or Previous; the pages' own controls keep their keys.
+            bool changesPage = ke.Control && (ke.KeyCode == Keys.Tab || ke.KeyCode == Keys.PageUp || ke.KeyCode == Keys.PageDown);
+            if (changesPage || Focused)
+                ke.Handled = true;
+            else
+                base.OnKeyDown(ke);
         }
     }
 }
