@@ -75,9 +75,10 @@ namespace Mibemex.Patcher
                         }
                     }
                 }
+                var kept = new HashSet<string>(targetEntries);
                 foreach (string entry in srcEntries)
                 {
-                    if (!targetEntries.Contains(entry))
+                    if (!kept.Contains(entry))
                         m2h.Append("R" + entry + "\n");
                 }
                 zip.AddEntry("PATCHDATA.M2H", Encoding.UTF8.GetBytes(m2h.ToString()));
