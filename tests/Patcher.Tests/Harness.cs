@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Stubs;
 using Xunit;
@@ -23,6 +24,7 @@ namespace Patcher.Tests
         public readonly string Url;
         public readonly int Port;
         public PatchServer Server;
+        private TcpListener misbehaving;
 
         public string Builds { get { return Path.Combine(Root, "builds"); } }
         public string Patches { get { return Path.Combine(Root, "patches"); } }
@@ -66,6 +68,41 @@ namespace Patcher.Tests
         {
             Server = new PatchServer(Port, Builds, Patches, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "accounts.txt"));
             Server.Start();
+        }
+
+        /// <summary>
+        /// Stops the stand-in and answers each request on its port with these raw bytes, then
+        /// closes the connection.
+        /// </summary>
+        public void Misbehave(string answer)
+        {
+            Server.Stop();
+            misbehaving = new TcpListener(IPAddress.Loopback, Port);
+            misbehaving.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        using (TcpClient client = misbehaving.AcceptTcpClient())
+                        {
+                            NetworkStream stream = client.GetStream();
+                            var request = new StringBuilder();
+                            for (int b; !request.ToString().EndsWith("\r\n\r\n") && (b = stream.ReadByte()) >= 0; )
+                                request.Append((char)b);
+                            Match length = Regex.Match(request.ToString(), @"Content-Length: (\d+)", RegexOptions.IgnoreCase);
+                            for (int i = length.Success ? int.Parse(length.Groups[1].Value) : 0; i > 0; i--)
+                                stream.ReadByte();
+                            byte[] bytes = Encoding.ASCII.GetBytes(answer);
+                            stream.Write(bytes, 0, bytes.Length);
+                        }
+                    }
+                }
+                catch (Exception)
+                {
+                }
+            }) { IsBackground = true }.Start();
         }
 
         /// <summary>
@@ -129,6 +166,8 @@ namespace Patcher.Tests
         public void Dispose()
         {
             Server.Stop();
+            if (misbehaving != null)
+                misbehaving.Stop();
             Directory.Delete(Root, true);
         }
     }
@@ -177,7 +216,7 @@ namespace Patcher.Tests
             var output = new StringBuilder();
             using (Process run = Start(folder, args, output))
             {
-                Assert.True(run.WaitForExit(60000) && run.ExitCode == 0, "Patcher.exe " + string.Join(" ", args) + " failed:\n" + output);
+                Assert.True(run.WaitForExit(60000) && run.ExitCode == 0, "Patcher.exe " + string.Join(" ", args) + " failed:\n" + Text(output));
             }
         }
 
@@ -199,6 +238,15 @@ namespace Patcher.Tests
             return started;
         }
 
+        /// <summary>
+        /// The output so far; the process's reader threads append to it meanwhile.
+        /// </summary>
+        private static string Text(StringBuilder output)
+        {
+            lock (output)
+                return output.ToString();
+        }
+
         public string Log
         {
             get
@@ -215,7 +263,7 @@ namespace Patcher.Tests
         {
             for (int i = 0; i < 600 && !Log.Contains(text); i++)
                 Thread.Sleep(100);
-            Assert.True(Log.Contains(text), "No \"" + text + "\" in the log. Output:\n" + output);
+            Assert.True(Log.Contains(text), "No \"" + text + "\" in the log. Output:\n" + Text(output));
         }
 
         /// <summary>
@@ -257,7 +305,7 @@ namespace Patcher.Tests
 
         public int WaitForExit()
         {
-            Assert.True(process.WaitForExit(60000), "The patcher did not end. Output:\n" + output);
+            Assert.True(process.WaitForExit(60000), "The patcher did not end. Output:\n" + Text(output));
             return process.ExitCode;
         }
 

@@ -248,6 +248,39 @@ namespace Patcher.Tests
                     Assert.Equal(0, patcher.WaitForExit());
                 }
             }
+
+            // A download cut short, a server that is gone, a malformed repair list and a
+            // connection that drops on every repair file each end the patcher with their error.
+            Action<Action<World>, Action<World>, int, string> failAfterLogin = (atMenu, atQuestion, menuY, error) =>
+            {
+                using (var world = new World(false))
+                {
+                    string folder = world.Install(menuY == P.UPDATE_Y ? 1 : 3);
+                    File.AppendAllText(Path.Combine(folder, "KSP.exe"), " edited");
+                    using (var patcher = new P(folder, world.Url))
+                    {
+                        patcher.Click(P.LOGIN_X, P.LOGIN_Y);
+                        patcher.WaitForLog("Switching to page 1 from 0");
+                        atMenu(world);
+                        patcher.Click(P.MENU_X, menuY);
+                        patcher.Click(P.LOGIN_X, P.LOGIN_Y);
+                        if (atQuestion != null)
+                        {
+                            patcher.WaitForLog("Received");
+                            atQuestion(world);
+                            patcher.Answer();
+                        }
+                        patcher.WaitForLog("SetError: " + error);
+                        patcher.Answer();
+                        Assert.Equal(0, patcher.WaitForExit());
+                    }
+                }
+            };
+            Action<World> none = world => { };
+            failAfterLogin(world => world.Misbehave("HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n4\r\nPK\u0003\u0004\r\n"), null, P.UPDATE_Y, "The download failed");
+            failAfterLogin(world => world.Server.Stop(), null, P.UPDATE_Y, "The download failed");
+            failAfterLogin(world => world.Misbehave("HTTP/1.0 200 OK\r\nContent-Length: 5\r\n\r\n*bad\n"), null, P.REPAIR_Y, "System.IndexOutOfRangeException");
+            failAfterLogin(none, world => world.Misbehave(""), P.REPAIR_Y, "The server kept closing the connection.");
         }
 
         [Fact]

@@ -1,7 +1,13 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
+using Ionic.BZip2;
+using Ionic.Zip;
 using Mibemex.Patcher;
+using Mibemex.Patcher.WebAPIs;
 using Xunit;
 using P = Patcher.Tests.PatcherProcess;
 
@@ -41,6 +47,20 @@ namespace Patcher.Tests
                 Assert.Equal("my own part", File.ReadAllText(part));
                 File.WriteAllText(part, "part 3");
                 world.AssertInstallIs(3, parts);
+
+                string corrupt = world.Install(1);
+                using (ZipFile zip = ZipFile.Read(Path.Combine(world.Patches, "2", "1-2.zip")))
+                {
+                    zip.UpdateEntry("KSP.exe", new byte[40]);
+                    zip.Save();
+                }
+                using (var patcher = P.Choose(corrupt, world, P.UPDATE_Y))
+                {
+                    patcher.WaitForLog("SetError: Could not apply patch.");
+                    patcher.Answer();
+                    Assert.Equal(0, patcher.WaitForExit());
+                }
+                Assert.Contains("Version=1", File.ReadAllLines(Path.Combine(corrupt, "Patcher_Data/patchsettings.txt")));
             }
         }
 
@@ -96,10 +116,69 @@ namespace Patcher.Tests
                 }
                 File.WriteAllBytes(patch, new byte[40]);
                 Assert.Throws<InvalidOperationException>(() => BSDiff43.ApplyPatch(old, rebuilt, patch));
+
+                // A diff run that reaches past the end of the old file adds nothing there.
+                File.WriteAllText(old, "ab");
+                File.WriteAllBytes(patch, Patch(new long[] { 4, 0, 0 }, new byte[] { 1, 1, (byte)'c', (byte)'d' }, 4));
+                BSDiff43.ApplyPatch(old, rebuilt, patch);
+                Assert.Equal("bccd", File.ReadAllText(rebuilt));
             }
             finally
             {
                 Directory.Delete(folder, true);
+            }
+        }
+
+        /// <summary>
+        /// A BSDIFF40 file of these control triples and diff block, with no extra data.
+        /// </summary>
+        private static byte[] Patch(long[] control, byte[] diff, long newSize)
+        {
+            Func<byte[], byte[]> compress = data =>
+            {
+                var compressed = new MemoryStream();
+                using (var bz2 = new BZip2OutputStream(compressed, true))
+                    bz2.Write(data, 0, data.Length);
+                return compressed.ToArray();
+            };
+            byte[] ctrl = compress(control.SelectMany(BitConverter.GetBytes).ToArray());
+            byte[] diffBZ2 = compress(diff);
+            var patch = new MemoryStream();
+            foreach (byte[] part in new[] { Encoding.ASCII.GetBytes("BSDIFF40"), BitConverter.GetBytes((long)ctrl.Length),
+                BitConverter.GetBytes((long)diffBZ2.Length), BitConverter.GetBytes(newSize), ctrl, diffBZ2, compress(new byte[0]) })
+                patch.Write(part, 0, part.Length);
+            return patch.ToArray();
+        }
+
+        [Fact]
+        public void DownloadsReachTheirListenerOnceAndHandOnTheirErrors()
+        {
+            using (var world = new World(false))
+            {
+                string saved = Path.Combine(world.Root, "saved.txt");
+                File.WriteAllText(saved, new string('x', 200));
+                var fetcher = new HTTPFetcher(world.Url);
+                fetcher.SetField("act", "auth");
+                int calls = 0;
+                var done = new ManualResetEvent(false);
+                HTTPFetcher.HTTPDownloadCompleteDelegate count = (e, file) => calls++;
+                fetcher.AddDownloadHandlerOnce(count);
+                fetcher.AddDownloadHandlerOnce(count);
+                fetcher.DownloadComplete += (e, file) => done.Set();
+                fetcher.SaveToDisk(saved);
+                Assert.True(done.WaitOne(10000));
+                Assert.Equal(1, calls);
+                Assert.Equal("error=Please enter your store email and password.\n", File.ReadAllText(saved));
+
+                world.Misbehave("HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n4\r\nPK\u0003\u0004\r\n");
+                Program.PATCHER_INTERFACE_URL = world.Url;
+                WebException error = null;
+                var fresh = new FreshDownload();
+                fresh.DownloadComplete += (e, message) => { error = e; done.Set(); };
+                done.Reset();
+                fresh.Download();
+                Assert.True(done.WaitOne(10000));
+                Assert.NotNull(error);
             }
         }
 

@@ -63,8 +63,7 @@ namespace Mibemex.Patcher
         }
 
         /// <summary>
-        /// Adds the handler only if it is not already subscribed, and only when at least one
-        /// handler exists; with no subscribers nothing is added.
+        /// Adds the handler only if it is not already subscribed.
         /// </summary>
         public void AddDownloadHandlerOnce(HTTPDownloadCompleteDelegate del)
         {
@@ -78,9 +77,8 @@ namespace Mibemex.Patcher
                         return;
                     }
                 }
-
-                DownloadComplete += del;
             }
+            DownloadComplete += del;
         }
 
         public void DisableTimeout()
@@ -128,9 +126,10 @@ namespace Mibemex.Patcher
             Log.Debug("Form fields: " + String.Join(", ", new List<string>(fieldsDict.Keys).ToArray()));
 
             byte[] b = Encoding.UTF8.GetBytes(formdata);
-            Stream stream = httpWebRequest.GetRequestStream();
-            stream.Write(b, 0, b.Length);
-            stream.Close();
+            using (Stream stream = httpWebRequest.GetRequestStream())
+            {
+                stream.Write(b, 0, b.Length);
+            }
 
             HttpWebResponse response = (HttpWebResponse)httpWebRequest.GetResponse();
             // Replaces rather than merges the cookie set, so cookies not echoed back by the server
@@ -230,23 +229,37 @@ namespace Mibemex.Patcher
                 long bytesDownloaded = 0;
                 int count;
                 var sw = Stopwatch.StartNew();
-                using (ss)
-                using (Stream file = new FileStream(path, FileMode.OpenOrCreate))
+                try
                 {
-                    while ((count = ss.Read(buffer, 0, buffer.Length)) != 0)
+                    using (ss)
+                    using (Stream file = new FileStream(path, FileMode.Create))
                     {
-                        bytesDownloaded += count;
-                        if (DownloadProgress != null)
+                        while ((count = ss.Read(buffer, 0, buffer.Length)) != 0)
                         {
-                            // Right after the start elapsed can be 0, giving an infinite rate in
-                            // the first progress report.
-                            double elapsed = sw.ElapsedMilliseconds / 1000d;
-                            double ksec = bytesDownloaded / 1024d / elapsed;
-                            // ContentLength is -1 when the server sends no length header.
-                            DownloadProgress(bytesDownloaded, httpWebResponse.ContentLength, path, ksec);
+                            bytesDownloaded += count;
+                            if (DownloadProgress != null)
+                            {
+                                // Right after the start elapsed can be 0, giving an infinite rate in
+                                // the first progress report.
+                                double elapsed = sw.ElapsedMilliseconds / 1000d;
+                                double ksec = bytesDownloaded / 1024d / elapsed;
+                                // ContentLength is -1 when the server sends no length header.
+                                DownloadProgress(bytesDownloaded, httpWebResponse.ContentLength, path, ksec);
+                            }
+                            file.Write(buffer, 0, count);
                         }
-                        file.Write(buffer, 0, count);
                     }
+                }
+                catch (Exception e)
+                {
+                    // A failed read or write ends the download with its error.
+                    Log.Error(e.ToString());
+                    httpWebResponse.Close();
+                    if (DownloadComplete != null)
+                    {
+                        DownloadComplete(e as WebException ?? new WebException(e.Message, e), path);
+                    }
+                    return;
                 }
 
                 httpWebResponse.Close();

@@ -97,35 +97,34 @@ namespace Mibemex.Patcher {
                                         throw new InvalidOperationException("Corrupt patch");
                                     }
 
-                                    /* Add old data to diff string */
+                                    /* Add old data to diff string; old bytes outside the old file count as 0 */
                                     {
-                                        if (oldpos >= 0 && (oldpos + ctrl[0] - 1) < oldsize) {
-                                            byte[] old = new byte[ctrl[0]];//(int)-> danger!
-                                            oldStream.Position = oldpos;
-                                            oldStream.Read(old, 0, (int)ctrl[0]);
-                                            int moo = -1;
-                                            int oink = -1;
-                                            try {
-                                                for (i = 0; i < ctrl[0]; ++i) {
-                                                    moo = diffbytes[i];
-                                                    oink = old[i];
+                                        byte[] old = new byte[ctrl[0]];//(int)-> danger!
+                                        long skip = Math.Min(Math.Max(-oldpos, 0), ctrl[0]);
+                                        oldStream.Position = oldpos + skip;
+                                        oldStream.Read(old, (int)skip, (int)(ctrl[0] - skip));
+                                        int moo = -1;
+                                        int oink = -1;
+                                        try {
+                                            for (i = 0; i < ctrl[0]; ++i) {
+                                                moo = diffbytes[i];
+                                                oink = old[i];
 
 
-                                                    if (moo + oink > 255) {
-                                                        diffbytes[i] = (byte)((moo + oink - 1) % 255);
-                                                    } else {
-                                                        diffbytes[i] = (byte)(moo + oink);
-                                                    }
+                                                if (moo + oink > 255) {
+                                                    diffbytes[i] = (byte)((moo + oink - 1) % 255);
+                                                } else {
+                                                    diffbytes[i] = (byte)(moo + oink);
                                                 }
-                                            } catch (OverflowException e) {
-                                                Log.Error(String.Format("Tried to add {0} to {1}.\n{2}", oink, moo, e.ToString()));
-                                                throw new InvalidOperationException("Corrupt patch");
                                             }
-
-                                            /* Write diff data */
-                                            newStream.Position = newpos;
-                                            newStream.Write(diffbytes, 0, (int)(ctrl[0]));
+                                        } catch (OverflowException e) {
+                                            Log.Error(String.Format("Tried to add {0} to {1}.\n{2}", oink, moo, e.ToString()));
+                                            throw new InvalidOperationException("Corrupt patch");
                                         }
+
+                                        /* Write diff data */
+                                        newStream.Position = newpos;
+                                        newStream.Write(diffbytes, 0, (int)(ctrl[0]));
                                     }
                                 }
 

@@ -112,15 +112,16 @@ namespace Mibemex.Patcher
                         {
                             continue;
                         }
-                        var stream = new FileStream(filePath, FileMode.Create);
-                        e.Extract(stream);
-                        stream.Close();
+                        using (var stream = new FileStream(filePath, FileMode.Create))
+                        {
+                            e.Extract(stream);
+                        }
                     }
                 }
             }
         }
 
-        private static bool IsInsideFolder(string baseFolder, string path)
+        internal static bool IsInsideFolder(string baseFolder, string path)
         {
             var separator = Path.DirectorySeparatorChar.ToString();
             var root = Path.GetFullPath(string.IsNullOrEmpty(baseFolder) ? "." : baseFolder);
@@ -302,7 +303,7 @@ namespace Mibemex.Patcher
 
             foreach (string t in suffix)
             {
-                if (bytes > max)
+                if (bytes >= max)
                 {
                     return string.Format("{0:##.##} {1}", decimal.Divide(bytes, max), t);
                 }

@@ -210,6 +210,13 @@ namespace Mibemex.Patcher
             // Disabling the form keeps Cancel from being used while the completion box is open.
             this.Enabled = false;
 
+            // A download that failed ends the patcher with its error instead of the done box.
+            if (e != null)
+            {
+                Program.SetError("The download failed: " + e.Message + "  Please post your log at the support forum.");
+                Environment.Exit(0);
+            }
+
             lblStatus.Text = "All done!";
             // Any null or empty message is replaced by the repair text, whatever kind of work ran.
             if (string.IsNullOrEmpty(message)) {

@@ -37,6 +37,7 @@ namespace Mibemex.Patcher.WebAPIs
             if(e != null)
             {
                 Log.Error(e.ToString());
+                _DownloadComplete(e, file);
                 return;
             }
             Program.CurrentStatus = PatchStatus.Unzipping;
@@ -88,6 +89,7 @@ namespace Mibemex.Patcher.WebAPIs
                 form.SaveToDisk(isoPath);
             } catch (WebException e) {
                 Program.HandleWebException(e);
+                _DownloadComplete(e, isoPath);
             } catch (System.Exception e) {
                 Program.SetError(e.ToString());
             }

@@ -64,6 +64,7 @@ namespace Mibemex.Patcher.WebAPIs
             if (e != null)
             {
                 Log.Error(e.ToString());
+                _DownloadComplete(e, file);
                 return;
             }
             Program.CurrentStatus = PatchStatus.Unzipping;
@@ -136,6 +137,7 @@ namespace Mibemex.Patcher.WebAPIs
                 var patches = new Dictionary<string, string>();
                 var copies = new Dictionary<string, string>();
                 var reader = new StreamReader(filename);
+                using (reader)
                 for (string line = reader.ReadLine(); line != null; line = reader.ReadLine())
                 {
                     Log.Debug(line);
@@ -148,12 +150,12 @@ namespace Mibemex.Patcher.WebAPIs
                         string entryParent = Directory.GetParent(entryPath).FullName;
 
                         // Sanity check to ensure we don't exfiltrate files of the zipfile
-                        if (!patchParent.StartsWith(folder))
+                        if (!PatchUtils.IsInsideFolder(folder, patchParent))
                         {
                             Program.SetError("Cannot grab file outside of source folder! " + patchParent + " and " + folder);
                             return false;
                         }
-                        if (!entryParent.Contains(Directory.GetCurrentDirectory()))
+                        if (!PatchUtils.IsInsideFolder(Directory.GetCurrentDirectory(), entryParent))
                         {
                             Program.SetError("Cannot write to file outside of current dir!" + entryParent + " and " + Directory.GetCurrentDirectory());
                             return false;
@@ -305,16 +307,18 @@ namespace Mibemex.Patcher.WebAPIs
             catch (FileNotFoundException ex)
             {
                 Log.Error(string.Format("Could not open '{0}'.", ex.FileName));
+                return false;
             }
             catch (System.Exception e)
             {
                 if (e.Message.Equals("Corrupt patch."))
                 {
-                    return true;
+                    return false;
                 }
                 else
                 {
                     Log.Error(e.ToString());
+                    return false;
                 }
             }
 
@@ -363,6 +367,7 @@ namespace Mibemex.Patcher.WebAPIs
             catch (WebException e)
             {
                 Program.HandleWebException(e);
+                _DownloadComplete(e, outFile);
             }
             catch (System.Exception e)
             {

@@ -143,10 +143,20 @@ namespace Mibemex.Patcher.WebAPIs
 
                 DownloadNextFile();
             });
+            // An error inside the task, such as a malformed line from the server, ends the repair
+            // with its message.
+            t.ContinueWith(task =>
+            {
+                Program.SetError(task.Exception.InnerException.ToString());
+                Environment.Exit(0);
+            }, TaskContinuationOptions.OnlyOnFaulted);
         }
 
         long totalDLedSoFar = 0;
         long totalDLSize = 0;
+        // Connections dropped in a row; the repair stops at MAX_DROPPED_CONNECTIONS.
+        int droppedConnections = 0;
+        const int MAX_DROPPED_CONNECTIONS = 5;
 
         private void DownloadNextFile()
         {
@@ -187,21 +197,37 @@ namespace Mibemex.Patcher.WebAPIs
                     case WebExceptionStatus.KeepAliveFailure:
                         Log.Warning("Connection closed, skipping!");
                         // On a dropped connection the entry is put back at the end of the queue
-                        // and the next one is tried, so a persistently failing file is retried
-                        // without limit.
-                        shoppingList.Enqueue(file);
-                        download = null;
-                        DownloadNextFile();
+                        // and the next one is tried, until the connection drops too often in a row.
+                        if (++droppedConnections < MAX_DROPPED_CONNECTIONS)
+                        {
+                            shoppingList.Enqueue(file);
+                            download = null;
+                            DownloadNextFile();
+                            return;
+                        }
+                        Program.SetError("The server kept closing the connection. Please try the repair again later.");
+                        Environment.Exit(0);
                         return;
                 }
 
-                Program.DumpResponse(((HttpWebResponse)e.Response), false);
+                // A refused connection has no response to dump.
+                if (e.Response != null)
+                {
+                    Program.DumpResponse(((HttpWebResponse)e.Response), false);
+                }
                 Program.HandleWebException(e);
+                DownloadComplete(e, "");
             }
         }
 
         void download_DownloadComplete(WebException e, string file)
         {
+            if (e != null)
+            {
+                DownloadComplete(e, file);
+                return;
+            }
+            droppedConnections = 0;
             //stage the delta
             FileInfo outFileInfo;
             try
