@@ -26,6 +26,11 @@ namespace Patcher.Tests
         public PatchServer Server;
         private TcpListener misbehaving;
 
+        /// <summary>
+        /// A chunked answer whose connection closes after the first chunk.
+        /// </summary>
+        public const string CUT_SHORT = "HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n4\r\nPK\u0003\u0004\r\n";
+
         public string Builds { get { return Path.Combine(Root, "builds"); } }
         public string Patches { get { return Path.Combine(Root, "patches"); } }
 
@@ -77,6 +82,7 @@ namespace Patcher.Tests
         public void Misbehave(string answer)
         {
             Server.Stop();
+            byte[] bytes = Encoding.ASCII.GetBytes(answer);
             misbehaving = new TcpListener(IPAddress.Loopback, Port);
             misbehaving.Start();
             new Thread(() =>
@@ -94,7 +100,6 @@ namespace Patcher.Tests
                             Match length = Regex.Match(request.ToString(), @"Content-Length: (\d+)", RegexOptions.IgnoreCase);
                             for (int i = length.Success ? int.Parse(length.Groups[1].Value) : 0; i > 0; i--)
                                 stream.ReadByte();
-                            byte[] bytes = Encoding.ASCII.GetBytes(answer);
                             stream.Write(bytes, 0, bytes.Length);
                         }
                     }

@@ -276,11 +276,10 @@ namespace Patcher.Tests
                     }
                 }
             };
-            Action<World> none = world => { };
-            failAfterLogin(world => world.Misbehave("HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n4\r\nPK\u0003\u0004\r\n"), null, P.UPDATE_Y, "The download failed");
+            failAfterLogin(world => world.Misbehave(World.CUT_SHORT), null, P.UPDATE_Y, "The download failed");
             failAfterLogin(world => world.Server.Stop(), null, P.UPDATE_Y, "The download failed");
             failAfterLogin(world => world.Misbehave("HTTP/1.0 200 OK\r\nContent-Length: 5\r\n\r\n*bad\n"), null, P.REPAIR_Y, "System.IndexOutOfRangeException");
-            failAfterLogin(none, world => world.Misbehave(""), P.REPAIR_Y, "The server kept closing the connection.");
+            failAfterLogin(world => { }, world => world.Misbehave(""), P.REPAIR_Y, "The server kept closing the connection.");
         }
 
         [Fact]

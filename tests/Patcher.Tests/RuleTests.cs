@@ -170,7 +170,7 @@ namespace Patcher.Tests
                 Assert.Equal(1, calls);
                 Assert.Equal("error=Please enter your store email and password.\n", File.ReadAllText(saved));
 
-                world.Misbehave("HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n4\r\nPK\u0003\u0004\r\n");
+                world.Misbehave(World.CUT_SHORT);
                 Program.PATCHER_INTERFACE_URL = world.Url;
                 WebException error = null;
                 var fresh = new FreshDownload();
