@@ -55,16 +55,16 @@ namespace Mibemex.Patcher {
                     }
                 }
 
-                using (Stream file = File.OpenRead(patchfile), fs = File.OpenRead(patchfile), extraFile = File.OpenRead(patchfile), oldStream = File.OpenRead(oldfile), newStream = File.OpenWrite(newfile)) {
-                    file.Position = 32;
-                    fs.Position = 32 + ctrllen;
+                using (Stream ctrlFile = File.OpenRead(patchfile), diffFile = File.OpenRead(patchfile), extraFile = File.OpenRead(patchfile), oldStream = File.OpenRead(oldfile), newStream = File.OpenWrite(newfile)) {
+                    ctrlFile.Position = 32;
+                    diffFile.Position = 32 + ctrllen;
                     extraFile.Position = 32 + ctrllen + datalen;
 
                     long oldsize = oldStream.Length;
 
                     newStream.SetLength(newsize);
 
-                    using (BZip2InputStream ctrlBZ2 = new BZip2InputStream(file), diffBZ2 = new BZip2InputStream(fs), readBZ2 = new BZip2InputStream(extraFile)) {
+                    using (BZip2InputStream ctrlBZ2 = new BZip2InputStream(ctrlFile), diffBZ2 = new BZip2InputStream(diffFile), extraBZ2 = new BZip2InputStream(extraFile)) {
                             oldpos = 0;
                             newpos = 0;
 
@@ -103,22 +103,22 @@ namespace Mibemex.Patcher {
                                         long skip = Math.Min(Math.Max(-oldpos, 0), ctrl[0]);
                                         oldStream.Position = oldpos + skip;
                                         oldStream.Read(old, (int)skip, (int)(ctrl[0] - skip));
-                                        int moo = -1;
-                                        int oink = -1;
+                                        int diffByte = -1;
+                                        int oldByte = -1;
                                         try {
                                             for (i = 0; i < ctrl[0]; ++i) {
-                                                moo = diffbytes[i];
-                                                oink = old[i];
+                                                diffByte = diffbytes[i];
+                                                oldByte = old[i];
 
 
-                                                if (moo + oink > 255) {
-                                                    diffbytes[i] = (byte)((moo + oink - 1) % 255);
+                                                if (diffByte + oldByte > 255) {
+                                                    diffbytes[i] = (byte)((diffByte + oldByte - 1) % 255);
                                                 } else {
-                                                    diffbytes[i] = (byte)(moo + oink);
+                                                    diffbytes[i] = (byte)(diffByte + oldByte);
                                                 }
                                             }
                                         } catch (OverflowException e) {
-                                            Log.Error(String.Format("Tried to add {0} to {1}.\n{2}", oink, moo, e.ToString()));
+                                            Log.Error(String.Format("Tried to add {0} to {1}.\n{2}", oldByte, diffByte, e.ToString()));
                                             throw new InvalidOperationException("Corrupt patch");
                                         }
 
@@ -144,7 +144,7 @@ namespace Mibemex.Patcher {
                                 if (ctrl[1] != 0) {
                                     readbuf = new byte[ctrl[1]];//(int)-> danger!
 
-                                    Int64 newbytes = readBZ2.Read(readbuf, 0, (int)(ctrl[1]));
+                                    Int64 newbytes = extraBZ2.Read(readbuf, 0, (int)(ctrl[1]));
                                     if (newbytes < ctrl[1]) {
                                         throw new InvalidOperationException("Corrupt patch");
                                     }
