@@ -80,7 +80,7 @@ namespace Mibemex.Patcher.WebAPIs
         public void Download()
         {
             Program.CurrentStatus = PatchStatus.Downloading;
-            form.SetField("act", "download");
+            form.SetField("act", APIAct.DOWNLOAD);
             form.SetField("token", Authentication.AuthToken);
             form.SetField("platform", PatchUtils.IsWindows() ? "win" : "osx");
             form.DownloadComplete += OnDownloadCompleted;

@@ -346,7 +346,7 @@ namespace Mibemex.Patcher.WebAPIs
             Program.CurrentStatus = PatchStatus.Downloading;
             Log.General("Downloading patch #" + downloadVersion);
 
-            form.SetField("act", "patch");
+            form.SetField("act", APIAct.PATCH);
             form.SetField("platform", Program.Settings.BuildTarget.Remove(0, 4));
             form.SetField("patch", downloadVersion.ToString());
             form.SetField("token", Authentication.AuthToken);

@@ -71,7 +71,7 @@ namespace Mibemex.Patcher.WebAPIs
 
                 wr.SetField("token", Authentication.AuthToken);
                 wr.SetField("version", Program.Settings.Version.ToString());
-                wr.SetField("act", "repair");
+                wr.SetField("act", APIAct.REPAIR);
                 wr.SetField("manifest", String.Join("\n", manifestlist.ToArray()));
                 // Drops the first four characters of BuildTarget; throws if it is shorter than
                 // four.
@@ -161,7 +161,7 @@ namespace Mibemex.Patcher.WebAPIs
         private void DownloadNextFile()
         {
             download = new HTTPFetcher(Program.PATCHER_INTERFACE_URL);
-            download.SetField("act", "repair");
+            download.SetField("act", APIAct.REPAIR);
             download.SetField("token", Authentication.AuthToken);
             download.SetField("version", Program.Settings.Version.ToString());
             download.SetField("platform", Program.Settings.BuildTarget.Remove(0, 4));
