@@ -16,8 +16,7 @@ namespace Mibemex.Patcher
 
 		public static bool IsMac()
 		{
-			bool result = Program.platform.Equals(PlatformID.MacOSX);
-			return result;
+			return Program.platform.Equals(PlatformID.MacOSX);
 		}
 		
 		public static bool IsNumeric(string strTextEntry)
@@ -28,8 +27,7 @@ namespace Mibemex.Patcher
 	
 		public static bool IsWindows()
 		{
-		    bool result = Program.platform.Equals(PlatformID.Win32Windows) || Program.platform.Equals(PlatformID.Win32NT);
-		    return result;
+		    return Program.platform.Equals(PlatformID.Win32Windows) || Program.platform.Equals(PlatformID.Win32NT);
 		}
 	
 		public static bool DeleteDirectory(string target_dir)

@@ -111,9 +111,8 @@ namespace Mibemex.Patcher
 
         internal static void Setup()
         {
-            PlatformID id = platform;
             Log.General("Currently in: " + Environment.CurrentDirectory);
-            Log.General("Platform: "+id);
+            Log.General("Platform: "+platform);
             Settings = new Settings("Patcher_Data/patchsettings.txt");
         }
 

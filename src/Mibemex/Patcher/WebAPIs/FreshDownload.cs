@@ -1,6 +1,5 @@
 using System.IO;
 using System.Net;
-using Mibemex.Patcher.WebAPIs;
 
 namespace Mibemex.Patcher.WebAPIs
 {

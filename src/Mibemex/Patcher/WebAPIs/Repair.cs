@@ -4,7 +4,6 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Windows.Forms;
-using Mibemex.Patcher.WebAPIs;
 using Mibemex.Patcher.Installer;
 using System.Diagnostics;
 using System.Threading.Tasks;
