@@ -76,9 +76,9 @@ namespace Mibemex.Patcher
                 return;
             }
 
-            var startGamePath = new Process();
-            startGamePath.StartInfo.FileName = app;
-            startGamePath.Start();
+            var gameProcess = new Process();
+            gameProcess.StartInfo.FileName = app;
+            gameProcess.Start();
 
             Environment.Exit(0);
         }
@@ -86,9 +86,9 @@ namespace Mibemex.Patcher
 	
 	    public static void UnZip(string file, string outputFolder)
         {
-            using (ZipFile zip1 = ZipFile.Read(file))
+            using (ZipFile zip = ZipFile.Read(file))
             {
-                foreach (ZipEntry e in zip1)
+                foreach (ZipEntry e in zip)
                 {
                     string filePath = Path.Combine(outputFolder, e.FileName);
                     if (!IsInsideFolder(outputFolder, filePath))

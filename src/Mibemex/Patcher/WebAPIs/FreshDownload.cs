@@ -83,12 +83,12 @@ namespace Mibemex.Patcher.WebAPIs
             form.SetField("token", Authentication.AuthToken);
             form.SetField("platform", PatchUtils.IsWindows() ? "win" : "osx");
             form.DownloadComplete += OnDownloadCompleted;
-            string isoPath = PatchUtils.GetTempFilename(true);
+            string zipPath = PatchUtils.GetTempFilename(true);
             try {
-                form.SaveToDisk(isoPath);
+                form.SaveToDisk(zipPath);
             } catch (WebException e) {
                 Program.HandleWebException(e);
-                _DownloadComplete(e, isoPath);
+                _DownloadComplete(e, zipPath);
             } catch (System.Exception e) {
                 Program.SetError(e.ToString());
             }
