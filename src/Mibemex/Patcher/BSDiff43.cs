@@ -60,8 +60,6 @@ namespace Mibemex.Patcher {
                     diffFile.Position = 32 + ctrllen;
                     extraFile.Position = 32 + ctrllen + datalen;
 
-                    long oldsize = oldStream.Length;
-
                     newStream.SetLength(newsize);
 
                     using (BZip2InputStream ctrlBZ2 = new BZip2InputStream(ctrlFile), diffBZ2 = new BZip2InputStream(diffFile), extraBZ2 = new BZip2InputStream(extraFile)) {
